@@ -36,9 +36,16 @@ public sealed class ZenStatesBridgeTests : IDisposable
     private static int[] Cores(JsonElement state, string member) =>
         state.GetProperty("cores").EnumerateArray().Select(c => c.GetProperty(member).GetInt32()).ToArray();
 
+    /// <summary>The device file's text, or null when there is none.</summary>
+    private string DeviceText()
+    {
+        var path = environment["ZENSTATES_SMU_FILE"];
+        return File.Exists(path) ? File.ReadAllText(path) : null;
+    }
+
     private void EditDevice(Action<JsonNode> edit)
     {
-        var device = JsonNode.Parse(File.ReadAllText(environment["ZENSTATES_SMU_FILE"]));
+        var device = JsonNode.Parse(DeviceText());
         edit(device);
         File.WriteAllText(environment["ZENSTATES_SMU_FILE"], device.ToJsonString());
     }
@@ -46,7 +53,7 @@ public sealed class ZenStatesBridgeTests : IDisposable
     [Fact]
     public void ProbeAndReadSkipFusedOffSlotsAndWriteNothing()
     {
-        var before = File.ReadAllText(environment["ZENSTATES_SMU_FILE"]);
+        var before = DeviceText();
         foreach (var args in new[] { new string[0], new[] { "probe" }, new[] { "read" } })
         {
             var state = Ok(args);
@@ -58,7 +65,7 @@ public sealed class ZenStatesBridgeTests : IDisposable
             Assert.True(state.GetProperty("coSupported").GetBoolean());
             Assert.Equal(5600, state.GetProperty("fmaxMhz").GetInt32());
         }
-        Assert.Equal(before, File.ReadAllText(environment["ZENSTATES_SMU_FILE"]));
+        Assert.Equal(before, DeviceText());
     }
 
     [Fact]
@@ -74,7 +81,7 @@ public sealed class ZenStatesBridgeTests : IDisposable
         var expected = new[] { 0, 0, 0, 0, 0, 0, 0, 0, 12, 0, 0, 0 };
         Assert.Equal(expected, Cores(Ok("set-core", "8", "12"), "co"));
         Assert.Equal(expected, Cores(Ok("read"), "co"));
-        Assert.Equal(12, JsonNode.Parse(File.ReadAllText(environment["ZENSTATES_SMU_FILE"]))["psmMargins"][11].GetValue<int>());
+        Assert.Equal(12, JsonNode.Parse(DeviceText())["psmMargins"][11].GetValue<int>());
     }
 
     [Fact]
@@ -128,7 +135,7 @@ public sealed class ZenStatesBridgeTests : IDisposable
             });
         if (setup == "no-device")
             environment["ZENSTATES_SMU_FILE"] = Path.Combine(folder, "missing.json");
-        var before = File.Exists(environment["ZENSTATES_SMU_FILE"]) ? File.ReadAllText(environment["ZENSTATES_SMU_FILE"]) : null;
+        var before = DeviceText();
 
         var (code, output) = Child.Run("ZenStatesBridge.dll", environment, args);
 
@@ -136,6 +143,6 @@ public sealed class ZenStatesBridgeTests : IDisposable
         var error = JsonDocument.Parse(output).RootElement;
         Assert.False(error.GetProperty("ok").GetBoolean());
         Assert.Equal(errorCode, error.GetProperty("errorCode").GetString());
-        Assert.Equal(before, File.Exists(environment["ZENSTATES_SMU_FILE"]) ? File.ReadAllText(environment["ZENSTATES_SMU_FILE"]) : null);
+        Assert.Equal(before, DeviceText());
     }
 }
