@@ -117,6 +117,7 @@ public sealed class ZenStatesBridgeTests : IDisposable
     [InlineData("intel", 2, "unsupported_vendor")]
     [InlineData("", 1, "smu_error", "set-all", "51")]
     [InlineData("", 1, "smu_error", "set-profile", "1,2,3")]
+    [InlineData("", 1, "smu_error", "set-profile", "-1,-2,-3,-4,-5,-6,1,2,3,4,5,51")]
     [InlineData("", 1, "smu_error", "set-core", "12", "5")]
     [InlineData("", 1, "smu_error", "set-fmax", "999")]
     [InlineData("", 1, "smu_error", "undervolt", "5")]

@@ -219,12 +219,11 @@ internal static class Program
         var cores = EnabledCores(cpu);
         // The CSV must hold exactly one value per enabled core, in logical-index order.
         if (parts.Length != cores.Count) throw new ArgumentException("Profile core count does not match this CPU");
+        // Every value is validated before the first write, so a bad entry leaves all cores unchanged.
+        var margins = Array.ConvertAll(parts, ParseMargin);
         for (int i = 0; i < cores.Count; i++)
         {
-            // Each value is validated just before its own write, so a bad entry part way through
-            // leaves earlier cores already changed.
-            var margin = ParseMargin(parts[i]);
-            if (!cpu.SetPsmMarginSingleCore(EncodeCore(cpu, cores[i].SmuIndex), margin))
+            if (!cpu.SetPsmMarginSingleCore(EncodeCore(cpu, cores[i].SmuIndex), margins[i]))
                 throw new InvalidOperationException("SMU rejected CO write for logical core " + i);
         }
         for (int i = 0; i < cores.Count; i++)
