@@ -228,9 +228,8 @@ internal static class Program
         }
         for (int i = 0; i < cores.Count; i++)
         {
-            // Re-parses the same text as the write loop, so the expected value always equals what
-            // was written.
-            var expected = ParseMargin(parts[i]);
+            // The expected value is the one the write loop sent.
+            var expected = margins[i];
             var actual = ReadMargin(cpu, cores[i]);
             if (!actual.HasValue || actual.Value != expected)
                 throw new InvalidOperationException("CO profile read-back mismatch on logical core " + i);
