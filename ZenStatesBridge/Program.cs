@@ -244,10 +244,10 @@ internal static class Program
     {
         try
         {
-            string vendor;
-            if (!IsAmdProcessor(out vendor))
+            string processorName;
+            if (!IsAmdProcessor(out processorName))
             {
-                Error("unsupported_vendor", "AMD processor required; detected " + vendor);
+                Error("unsupported_vendor", "AMD processor required; detected " + processorName);
                 return 2;
             }
             // Without arguments the helper only probes and changes nothing.
