@@ -170,7 +170,7 @@ internal static class Program
             "\"coSupported\":" + (CoSupported(cpu) ? "true" : "false") + "," +
             "\"fmaxSupported\":" + (FmaxSupported(cpu) ? "true" : "false") + "," +
             "\"fmaxMhz\":" + fmax + "," +
-            "\"cores\":[" + string.Join(",", list.ToArray()) + "]}");
+            "\"cores\":[" + string.Join(",", list) + "]}");
     }
 
     private static int ParseMargin(string value)
@@ -228,10 +228,8 @@ internal static class Program
         }
         for (int i = 0; i < cores.Count; i++)
         {
-            // The expected value is the one the write loop sent.
-            var expected = margins[i];
             var actual = ReadMargin(cpu, cores[i]);
-            if (!actual.HasValue || actual.Value != expected)
+            if (!actual.HasValue || actual.Value != margins[i])
                 throw new InvalidOperationException("CO profile read-back mismatch on logical core " + i);
         }
     }
