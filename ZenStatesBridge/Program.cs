@@ -91,8 +91,7 @@ internal static class Program
                 if (logical >= (int)cpu.info.topology.physicalCores) break;
                 int rank = 0;
                 var perf = cpu.info.topology.performanceOfCore;
-                // Rank stays 0 when the performance table is missing or shorter than the core
-                // list.
+                // Rank stays 0 when the performance table is missing or shorter than the core list.
                 if (perf != null && logical < perf.Length) rank = (int)perf[logical];
                 cores.Add(new CoreSlot
                 {
@@ -267,8 +266,7 @@ internal static class Program
                 }
                 else if (action == "set-core" && args.Length == 3)
                 {
-                    // A non-numeric index throws here and is reported as smu_error with exit code
-                    // 1.
+                    // A non-numeric index throws here and is reported as smu_error with exit code 1.
                     var logicalIndex = int.Parse(args[1], CultureInfo.InvariantCulture);
                     SetCore(cpu, logicalIndex, ParseMargin(args[2]));
                     PrintState(cpu, action);
@@ -294,8 +292,7 @@ internal static class Program
                 }
                 else
                 {
-                    // Unknown actions and wrong argument counts both fall through to this usage
-                    // error.
+                    // Unknown actions and wrong argument counts both fall through to this usage error.
                     throw new ArgumentException("Usage: probe | read | set-all <co> | set-core <index> <co> | set-profile <csv> | set-fmax <mhz>");
                 }
             }
